@@ -9,6 +9,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -48,7 +49,17 @@ namespace KantanListSortApp
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            Application.Run(new MainForm());
+            Application.Run(CreateMainForm());
+        }
+
+        /// <summary>
+        /// Mono loads the types of a class's fields when it compiles a method that creates it, so
+        /// MainForm is created here, compiled only after the resolve handler is attached.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Form CreateMainForm()
+        {
+            return new MainForm();
         }
 
         /// <summary>
