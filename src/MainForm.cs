@@ -314,7 +314,7 @@ namespace KantanListSortApp
             else if (method == "openDataFolder")
             {
                 // Opens the folder in Explorer without waiting for it and returns the folder path.
-                Process.Start("explorer.exe", dataDir);
+                Process.Start("explorer.exe", dataDir)?.Dispose();
                 return dataDir;
             }
             

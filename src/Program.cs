@@ -8,6 +8,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -183,14 +184,14 @@ namespace KantanListSortApp
                     bytesRead += read;
                 }
 
-                // 既に同じサイズのファイルが存在していれば上書きしない（高速化）
+                // 既に同じ内容のファイルが存在していれば上書きしない（高速化）
                 bool writeFile = true;
-                // Only the length is compared. An existing file of equal size is kept even if its
-                // bytes differ from the resource.
+                // The length is compared first; an existing file of equal size is kept only when its
+                // bytes match the resource.
                 if (File.Exists(destinationPath))
                 {
                     var fi = new FileInfo(destinationPath);
-                    if (fi.Length == data.Length)
+                    if (fi.Length == data.Length && File.ReadAllBytes(destinationPath).SequenceEqual(data))
                     {
                         writeFile = false;
                     }
