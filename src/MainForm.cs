@@ -92,15 +92,15 @@ namespace KantanListSortApp
         {
             try
             {
-                string defaultDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KantanListSortApp", "WebView2UserData");
-                if (!Directory.Exists(defaultDataDir))
+                string userDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KantanListSortApp", "WebView2UserData");
+                if (!Directory.Exists(userDataDir))
                 {
-                    Directory.CreateDirectory(defaultDataDir);
+                    Directory.CreateDirectory(userDataDir);
                 }
 
                 // A null browser folder selects the installed WebView2 runtime; the user data
                 // folder holds the browser profile.
-                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, defaultDataDir, null);
+                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, userDataDir, null);
                 await _webView.EnsureCoreWebView2Async(env);
 
                 _webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
@@ -318,7 +318,7 @@ namespace KantanListSortApp
                 return dataDir;
             }
             
-            throw new System.NotSupportedException("Unknown method: " + method);
+            throw new NotSupportedException("Unknown method: " + method);
         }
     }
 }
